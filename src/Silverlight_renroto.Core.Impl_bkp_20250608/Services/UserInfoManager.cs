@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Runtime.CompilerServices;
-using Microsoft.Threading.Tasks;
 using NExtensions.InversionOfControl;
 using Silverlight_renroto.Core.Configuration;
 using Silverlight_renroto.Core.Impl.Extensions;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Media;
 using GalaSoft.MvvmLight.Messaging;
 using NExtensions.InversionOfControl;
 using Silverlight_renroto.Core.Messaging;

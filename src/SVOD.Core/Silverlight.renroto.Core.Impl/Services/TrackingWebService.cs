@@ -23,7 +23,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 					{ ContentIdParam, contentId },
 					{ TimecodeParam, (int)timecode.TotalSeconds }
 				};
-				await Post(new Uri(Configuration.ApiServiceHost + GetApiMethodForPlayerPingType(playerPingType)), post: data);
+				await Post(new Uri(Configuration.ApiServiceHost + GetApiMethodForPlayerPingType(playerPingType)), args: data);
 			}
 			catch
 			{
@@ -38,7 +38,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 				{
 					{ ContentIdParam, contentId }
 				};
-				await Post(new Uri(Configuration.ApiServiceHost + TraceApiMethod + "/" + TraceDownloadAction), post: data);
+				await Post(new Uri(Configuration.ApiServiceHost + TraceApiMethod + "/" + TraceDownloadAction), args: data);
 			}
 			catch
 			{

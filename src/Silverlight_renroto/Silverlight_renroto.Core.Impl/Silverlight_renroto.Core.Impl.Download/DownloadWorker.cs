@@ -8,7 +8,6 @@ using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using NExtensions;
 using NExtensions.Connectivity;
-using NExtensions.IO;
 using NExtensions.InversionOfControl;
 using NExtensions.Primitives;
 using Silverlight_renroto.Core.Download;
@@ -245,7 +244,6 @@ namespace Silverlight_renroto.Core.Impl.Download
             // start to download the needed bytes
             try
             {
-                this.client.AllowReadStreamBuffering = false;
                 this.client.Headers[HttpRequestHeader.Range] = string.Format(BYTES_RANGE, this.position, this.totalFileSize);
                 this.State = DownloadState.Downloading;
                 Stream stream = await this.client.OpenReadTaskAsync(this.FileUri);

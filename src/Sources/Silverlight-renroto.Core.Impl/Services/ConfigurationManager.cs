@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Threading.Tasks;
 using NExtensions.Connectivity;
 using NExtensions.InversionOfControl;
 using Newtonsoft.Json;

@@ -1,0 +1,9 @@
+using System;
+
+namespace Silverlight_renroto.Core.Attributes
+{
+	[AttributeUsage(AttributeTargets.Property)]
+	public class MandatoryAttribute : Attribute
+	{
+	}
+}
