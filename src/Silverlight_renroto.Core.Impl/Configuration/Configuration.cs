@@ -9,7 +9,7 @@ namespace Silverlight_renroto.Core.Impl.Configuration
         {
             AppFolder = appFolder;
             AppProtocol = appProtocol;
-            ApiServiceHost = apiServiceHost;
+            ApiServiceHost = System.Environment.GetEnvironmentVariable("VIDEOSHOP_API_HOST") ?? apiServiceHost;
         }
 
         public string ApiServiceHost { get; private set; }

@@ -82,7 +82,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 			var webclient = new WebClient();
 			try
 			{
-				var pingResponse = await webclient.DownloadStringTaskAsync(new Uri("http://www.msftncsi.com/ncsi.txt?id=" + Guid.NewGuid()));
+				var pingResponse = await webclient.DownloadStringTaskAsync(new Uri((Environment.GetEnvironmentVariable("VIDEOSHOP_NCSI_URL") ?? "http://www.msftncsi.com/ncsi.txt") + "?id=" + Guid.NewGuid()));
 				HasInternetAccess = pingResponse == "Microsoft NCSI";
 			}
 			catch (Exception)
