@@ -104,7 +104,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 
                 return webResponse?.GetResponseStream();
             }
-            catch
+            catch (Exception e) when (!(rethrow && e is WebException))
             {
                 return null;
             }
