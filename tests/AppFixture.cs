@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,7 @@ namespace Silverlight_renroto.Tests
 	{
 		private readonly StringBuilder serverOutput = new StringBuilder();
 		private readonly StringWriter appOutput = new StringWriter();
+		private readonly Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
 		private Process server;
 
 		public string Home { get; } = Path.Combine(Path.GetTempPath(), "videoshop-tests-" + Guid.NewGuid().ToString("N"));
@@ -41,7 +43,8 @@ namespace Silverlight_renroto.Tests
 
 		public async Task InitializeAsync()
 		{
-			Directory.CreateDirectory(Home);
+			Directory.CreateDirectory(Path.Combine(Home, "Videos"));
+			Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
 			Environment.SetEnvironmentVariable("HOME", Home);
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
@@ -126,7 +129,12 @@ namespace Silverlight_renroto.Tests
 
 		public byte[] Download(string path)
 		{
-			return Http.GetByteArrayAsync(ServerUri + path).Result;
+			lock (served)
+			{
+				if (!served.ContainsKey(path))
+					served[path] = Http.GetByteArrayAsync(ServerUri + path).Result;
+				return served[path];
+			}
 		}
 
 		private static bool Safe(Func<bool> condition)

@@ -120,7 +120,7 @@ app.MapMethods("/media/{**path}", new[] { "GET", "HEAD" }, async (HttpContext c,
 	{
 		await c.Response.Body.WriteAsync(bytes.AsMemory((int)offset, (int)Math.Min(65536, to - offset + 1)));
 		await c.Response.Body.FlushAsync();
-		await Task.Delay(20);
+		await Task.Delay(30);
 	}
 });
 

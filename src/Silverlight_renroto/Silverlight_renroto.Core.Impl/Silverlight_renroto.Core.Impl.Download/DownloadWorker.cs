@@ -253,6 +253,8 @@ namespace Silverlight_renroto.Core.Impl.Download
                 int bytesRead;
                 while ((bytesRead = await stream.ReadAsync(bytes, 0, bytes.Length)) > 0)
                 {
+                    if (this.State != DownloadState.Downloading)
+                        throw new OperationCanceledException();
                     if (File.Exists(this.FinalFilePath) == false)
                         throw new FileNotFoundException();
 
