@@ -20,7 +20,6 @@ namespace Silverlight_renroto.Tests
 			var user = IoC.Get<IUserInfoManager>();
 			user.AddContentToPlayedVideos("v2");
 			user.VolumeLevel = 0.8;
-			user.SaveUserVideosCollection(new[] { new VideoItem { Id = "v1", Title = "Blue Mountains" }, new VideoItem { Id = "v2" } });
 			user.SaveUserVideosCollection(new[] { new VideoItem { Id = "v3" } });
 
 			var restarted = new UserInfoManager();
