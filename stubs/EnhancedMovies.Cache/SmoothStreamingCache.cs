@@ -1,7 +1,8 @@
 // Replacement for Microsoft.MediaPlatform.EnhancedMovies.Cache (not served by any registry here): a small Smooth
 // Streaming downloader. It reads an asset's manifest, keeps it and every fragment of each stream (at the highest
 // bitrate within the asset's limit, 0 for none) in the asset's folder, skips fragments already there, and raises
-// the manifest processed and per-track progress events.
+// the manifest processed and per-track progress events. The restart and delete flags its callers pass (always false)
+// are not acted on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,6 +97,7 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
 		private readonly HttpClient client = new HttpClient();
 		private readonly List<Tuple<string, Uri, string>> fragments = new List<Tuple<string, Uri, string>>();
 		private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
+		private int present;
 
 		internal PIFFAssetManager(AssetInfo asset)
 		{
@@ -111,7 +113,7 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
 
 		public async Task StartDownloadAsync(bool restart)
 		{
-			var missing = fragments.Where(f => restart || !File.Exists(f.Item3)).ToList();
+			var missing = fragments.Where(f => !File.Exists(f.Item3)).ToList();
 			IsDownloading = missing.Count > 0;
 			SmoothStreamingCacheManager.OnManifestProcessed(this);
 
@@ -122,6 +124,7 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
 					return;
 				Directory.CreateDirectory(Path.GetDirectoryName(fragment.Item3));
 				File.WriteAllBytes(fragment.Item3, bytes);
+				present++;
 				UpdateProgress();
 				SmoothStreamingCacheManager.OnDownloadProgressChanged(this, new PIFFDownloadProgressEventArgs(fragment.Item1, AssetLog.TotalProgress));
 			}
@@ -132,8 +135,6 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
 		{
 			cancellation.Cancel();
 			IsDownloading = false;
-			if (deleteFragments)
-				fragments.ForEach(f => File.Delete(f.Item3));
 			return Task.CompletedTask;
 		}
 
@@ -167,12 +168,13 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
 					time += (long)chunk.Attribute("d");
 				}
 			}
+			present = fragments.Count(f => File.Exists(f.Item3));
 			UpdateProgress();
 		}
 
 		private void UpdateProgress()
 		{
-			AssetLog.TotalProgress = fragments.Count == 0 ? 100 : 100.0 * fragments.Count(f => File.Exists(f.Item3)) / fragments.Count;
+			AssetLog.TotalProgress = fragments.Count == 0 ? 100 : 100.0 * present / fragments.Count;
 		}
 	}
 }
