@@ -334,6 +334,11 @@ namespace Silverlight_renroto.Core.Impl.Services
             DownloadService.CancelDownload(video.Id, videoUri);
             DownloadService.CancelDownload(video.Id + ThumbnailSuffix, video.PosterUrl);
 
+            foreach (var sub in video?.Versions?.FirstOrDefault(v => v.StreamingUri != null)?.Subtitles ?? new Subtitle[0])
+            {
+                DownloadService.CancelDownload(video.Id + string.Format("{0}_smi", sub.Lang), sub.Url);
+            }
+
             var element = RecordedVideos.FirstOrDefault(e => e.Id == video.Id);
 
             if (element != null)

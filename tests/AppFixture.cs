@@ -22,6 +22,7 @@ namespace Silverlight_renroto.Tests
 	{
 		private readonly StringBuilder serverOutput = new StringBuilder();
 		private readonly StringWriter appOutput = new StringWriter();
+		private readonly StringWriter appError = new StringWriter();
 		private readonly Dictionary<string, byte[]> served = new Dictionary<string, byte[]>();
 		private Process server;
 
@@ -34,6 +35,11 @@ namespace Silverlight_renroto.Tests
 		public string AppOutput
 		{
 			get { lock (appOutput) return appOutput.ToString(); }
+		}
+
+		public string AppError
+		{
+			get { lock (appError) return appError.ToString(); }
 		}
 
 		public string ServerOutput
@@ -49,6 +55,7 @@ namespace Silverlight_renroto.Tests
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
 			Console.SetOut(TextWriter.Synchronized(appOutput));
+			Console.SetError(TextWriter.Synchronized(appError));
 
 			var root = AppContext.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(root, "stubs")))

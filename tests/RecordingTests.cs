@@ -130,6 +130,46 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
+		public async Task StartingAPausedDownloadLeavesTheOtherOneWaitingAndRecorded()
+		{
+			var other = await Record("v2");
+			var video = await Record("v1");
+			var uri = video.Versions[0].StreamingUri;
+			await AppFixture.Until(() => downloads.GetDownloadProgress("v1", uri) > 5);
+			await AppFixture.OnUi(() => downloads.PauseDownload("v1", uri));
+
+			await AppFixture.OnUi(() => downloads.StartDownload("v1", uri));
+
+			await AppFixture.Until(() => video.State == DownloadState.Done);
+			Assert.Equal(DownloadState.Waiting, downloads.GetDownloadState("v2", other.Versions[0].StreamingUri));
+			Assert.Equal(DownloadState.Waiting, Saved(other).State);
+			Assert.Contains(other, records.RecordedVideos);
+			Assert.DoesNotContain("\"Night Train\" could not be downloaded", app.AppOutput);
+
+			await AppFixture.OnUi(() => records.LoadRecords());
+
+			await AppFixture.Until(() => records.RecordedVideos.All(v => v.State == DownloadState.Done));
+			Assert.True(Holds(records.GetMovieFilePath(other), "media/v2/movie.mp4"));
+			await Remove(records.RecordedVideos.First(v => v.Id == "v1"));
+			await Remove(records.RecordedVideos.First(v => v.Id == "v2"));
+		}
+
+		[Fact]
+		public async Task RecordingAVideoAgainAfterRemovingItBringsItsSubtitlesBack()
+		{
+			var video = await Record("v1");
+			var subtitle = records.GetSubtitlePath(video.Versions[0].Subtitles[0], "v1");
+			await AppFixture.Until(() => video.State == DownloadState.Done && Holds(subtitle, "media/v1/en.srt"));
+			await Remove(video);
+
+			video = await Record("v1");
+
+			await AppFixture.Until(() => video.State == DownloadState.Done && Holds(subtitle, "media/v1/en.srt"));
+			Assert.DoesNotContain("DirectoryNotFoundException", app.AppError);
+			await Remove(video);
+		}
+
+		[Fact]
 		public async Task LostNetworkPausesEveryDownloadAndItsReturnResumesThem()
 		{
 			var video = await Record("v2");

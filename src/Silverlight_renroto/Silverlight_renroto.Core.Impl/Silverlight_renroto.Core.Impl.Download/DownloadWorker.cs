@@ -275,7 +275,7 @@ namespace Silverlight_renroto.Core.Impl.Download
                 else
                 {
                     // do nothing if the client was cancelled on purpose
-                    if (this.State != DownloadState.Paused && IoC.Get<INetworkConnectivity>().HasInternetAccess)
+                    if (this.State != DownloadState.Paused && this.State != DownloadState.Waiting && IoC.Get<INetworkConnectivity>().HasInternetAccess)
                     {
                         // if somehow IO exception occured but internet is still available, try to Start() download again later                        
                         if (IoC.Get<INetworkConnectivity>().HasInternetAccess && this.State == DownloadState.Downloading)
