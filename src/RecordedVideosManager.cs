@@ -297,7 +297,10 @@ namespace Silverlight_renroto.Core.Impl.Services
                                                                                                     }
                                                                                                 });
 
-                    tmplist.Add(myelement);
+                    if (myelement != null)
+                    {
+                        tmplist.Add(myelement);
+                    }
                 }
                 RecordedVideos = tmplist;
 

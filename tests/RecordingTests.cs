@@ -170,6 +170,21 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
+		public async Task AnUnreadableVideoDataIsSkippedAtReload()
+		{
+			var video = await Record("v1");
+			await AppFixture.Until(() => video.State == DownloadState.Done && Saved(video).State == DownloadState.Done);
+			Directory.CreateDirectory(Path.Combine(records.VideoStoreRoot, "broken"));
+			File.WriteAllText(Path.Combine(records.VideoStoreRoot, "broken", "video.data"), "");
+
+			await AppFixture.OnUi(() => records.LoadRecords());
+
+			Assert.Equal("v1", records.RecordedVideos.Single().Id);
+			Directory.Delete(Path.Combine(records.VideoStoreRoot, "broken"), true);
+			await Remove(records.RecordedVideos.Single());
+		}
+
+		[Fact]
 		public async Task LostNetworkPausesEveryDownloadAndItsReturnResumesThem()
 		{
 			var video = await Record("v2");
