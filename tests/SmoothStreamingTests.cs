@@ -50,6 +50,7 @@ namespace Silverlight_renroto.Tests
 		public async Task AProtectedVideoWithoutLicenceEndsInTheLicencePopupAndIsRemoved()
 		{
 			Assert.True(await AccountTests.SignIn());
+			var errors = app.AppError.Length;
 
 			var video = await RecordingTests.Record("v4");
 
@@ -57,6 +58,7 @@ namespace Silverlight_renroto.Tests
 			Assert.Equal(Kid, video.KID);
 			Assert.Contains("token streaming v4 anna@videoshop.example", app.ServerOutput);
 			await AppFixture.Until(() => !records.RecordedVideos.Contains(video) && !Directory.Exists(Path.Combine(records.VideoStoreRoot, "v4")));
+			Assert.Equal("", app.AppError.Substring(errors));
 		}
 
 		[Fact]

@@ -1,9 +1,8 @@
 // Stand-in for Silverlight's PlayReady client (System.Windows.Media): the licence server always refuses, so
-// AcquireLicenseCompleted always carries an Error, and the local licence store holds no licence.
+// AcquireLicenseCompleted, raised on the UI thread, always carries an Error, and the local licence store holds no licence.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Threading.Tasks;
 
 namespace System.Windows.Media
 {
@@ -31,7 +30,7 @@ namespace System.Windows.Media
 		public void AcquireLicenseAsync(byte[] mediaStreamHeader)
 		{
 			var refusal = new InvalidOperationException("The licence server refused the licence request.");
-			Task.Run(() => AcquireLicenseCompleted?.Invoke(this, new AsyncCompletedEventArgs(refusal, false, null)));
+			Deployment.Current.Dispatcher.BeginInvoke(() => AcquireLicenseCompleted?.Invoke(this, new AsyncCompletedEventArgs(refusal, false, null)));
 		}
 	}
 }

@@ -84,7 +84,7 @@ namespace Silverlight_renroto.Core.Impl.Download
                         int debutLaWrmHeader = contenu.IndexOf("<WRMHE");
                         //Remove the unecessary data (Base64 encode of the predefined guid)
                         contenu = contenu.Substring(debutLaWrmHeader);
-                        IoC.Get<IMessenger>().Send<PlayReadyHeaderMessage>(new PlayReadyHeaderMessage(Id, FileUri, contenu, unicodeBytes));
+                        Deployment.Current.Dispatcher.BeginInvoke(() => IoC.Get<IMessenger>().Send<PlayReadyHeaderMessage>(new PlayReadyHeaderMessage(Id, FileUri, contenu, unicodeBytes)));
                     }
                     return true;
                 }
