@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using NExtensions.InversionOfControl;
 using Silverlight_renroto;
+using Silverlight_renroto.Core.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -84,6 +85,7 @@ namespace Silverlight_renroto.Tests
 				app.RaiseStartup();
 			});
 			await app.Started;
+			await Until(() => IoC.Get<ISettingsManager>().LastPrerollUri != null);
 		}
 
 		public Task DisposeAsync()

@@ -56,7 +56,7 @@ namespace Silverlight_renroto.Tests
 
 			await AppFixture.Until(() => app.AppOutput.Contains("No licence for this video\nThe licence of this video could not be obtained, so it was removed from your records."));
 			Assert.Equal(Kid, video.KID);
-			Assert.Contains("token streaming v4 anna@videoshop.example", app.ServerOutput);
+			await AppFixture.Until(() => app.ServerOutput.Contains("token streaming v4 anna@videoshop.example"));
 			await AppFixture.Until(() => !records.RecordedVideos.Contains(video) && !Directory.Exists(Path.Combine(records.VideoStoreRoot, "v4")));
 			Assert.Equal("", app.AppError.Substring(errors));
 		}

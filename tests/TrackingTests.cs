@@ -30,12 +30,12 @@ namespace Silverlight_renroto.Tests
 			await tracking.TracePlayerActionAsync(PlayerPingType.Stop, "v2", TimeSpan.FromMinutes(3));
 			await tracking.TraceDownloadActionAsync("v1");
 
+			await AppFixture.Until(() => app.ServerOutput.Contains("trace download v1  "));
 			Assert.Contains("trace start v2 42 anna@videoshop.example", app.ServerOutput);
 			Assert.Contains("trace pause v2 50 ", app.ServerOutput);
 			Assert.Contains("trace start-after-pause v2 51 ", app.ServerOutput);
 			Assert.Contains("trace seek v2 120 ", app.ServerOutput);
 			Assert.Contains("trace stop v2 180 ", app.ServerOutput);
-			Assert.Contains("trace download v1  ", app.ServerOutput);
 			Assert.Equal("v2", (await IoC.Get<IVideoWebService>().GetLastPlayedVideo()).Id);
 		}
 	}

@@ -36,7 +36,7 @@ namespace Silverlight_renroto.Tests
 			Assert.Equal(new[] { 7, 9 }, (await videos.GetUserPlaylistsAsync()).Select(p => p.Id));
 			Assert.Equal(new[] { "v2", "v3" }, (await videos.GetSuggestionsAsync("v1")).Select(v => v.Id));
 			Assert.NotEmpty(await videos.GetDrmTokenForVideoAsync("v4", DrmType.Download));
-			Assert.Contains("token download v4 anna@videoshop.example", app.ServerOutput);
+			await AppFixture.Until(() => app.ServerOutput.Contains("token download v4 anna@videoshop.example"));
 		}
 
 		[Fact]
