@@ -36,10 +36,14 @@ namespace Silverlight_renroto.Tests
 			return AppFixture.OnUi(() => IoC.Get<IRecordedVideosManager>().RemoveRecord(video));
 		}
 
+		// Read on the UI thread, where the app writes it, so that a read never makes a write fail.
 		private VideoItem Saved(VideoItem video)
 		{
-			using (var file = File.OpenRead(Path.Combine(records.VideoStoreRoot, video.Id, "video.data")))
-				return (VideoItem)new DataContractJsonSerializer(typeof(VideoItem)).ReadObject(file);
+			return AppFixture.OnUi(() =>
+			{
+				using (var file = File.OpenRead(Path.Combine(records.VideoStoreRoot, video.Id, "video.data")))
+					return Task.FromResult((VideoItem)new DataContractJsonSerializer(typeof(VideoItem)).ReadObject(file));
+			}).Result;
 		}
 
 		private bool Holds(string path, string served)
