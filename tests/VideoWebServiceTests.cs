@@ -1,8 +1,11 @@
+using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 using NExtensions.InversionOfControl;
+using Silverlight_renroto.Core.Impl.Services;
 using Silverlight_renroto.Core.Messaging;
 using Silverlight_renroto.Core.Model;
 using Silverlight_renroto.Core.Services;
@@ -59,6 +62,7 @@ namespace Silverlight_renroto.Tests
 
 				Assert.Equal("error_too_many_devices", told?.MessageKey);
 				await AppFixture.Until(() => !IoC.Get<IUserInfoManager>().IsAuthenticationValid);
+				await Assert.ThrowsAsync<WebException>(() => ((WebServiceBase)IoC.Get<IVideoWebService>()).Get(new Uri("http://127.0.0.1:1/"), rethrow: true));
 			}
 			finally
 			{

@@ -44,7 +44,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 
         private void HandleWebException(WebException webException)
         {
-            if (((HttpWebResponse)webException.Response).StatusCode == HttpStatusCode.Unauthorized)
+            if ((webException.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                                                           {
