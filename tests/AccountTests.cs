@@ -41,6 +41,9 @@ namespace Silverlight_renroto.Tests
 			await AppFixture.OnUi(() => user.Logout());
 
 			Assert.False(user.IsUserAuthenticated);
+			Assert.False(user.IsAuthenticationValid);
+			Assert.Null(user.UserInfos);
+			Assert.Null(user.UserVideos);
 			user.LoadUserVideosCollection();
 			Assert.Null(user.UserVideos);
 			var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, app.ServerUri + "api/player/1.0/user");

@@ -199,6 +199,9 @@ namespace Silverlight_renroto.Core.Impl.Services
             var token = this.AuthenticationToken;
             this.AuthenticationToken = string.Empty;
             this.Email = string.Empty;
+            this.UserInfos = null;
+            this.UserVideos = null;
+            this.isAuthenticationValid = false;
             this.RemoveUserVideosCollection();
 
             IoC.Get<IMessenger>().Send(new AuthenticatedUserChangedMessage(false));
