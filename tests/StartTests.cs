@@ -48,6 +48,18 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
+		public async Task ALogoThatCannotBeSavedLeavesTheProgramRunning()
+		{
+			var logo = Path.Combine(AppFolder, "logo.dat");
+			await AppFixture.Until(() => File.ReadAllBytes(logo).SequenceEqual(app.Download("media/logo.png")));
+			using (var held = File.Open(logo, FileMode.Open, FileAccess.Read, FileShare.None))
+			{
+				Assert.Equal(LoadConfigurationResult.OK, await new ConfigurationManager().LoadRemoteConfiguration());
+				await Task.Delay(2000);
+			}
+		}
+
+		[Fact]
 		public void LocalConfigurationKeepsMandatoryValuesTheSavedOneLacks()
 		{
 			var saved = Path.Combine(AppFolder, "srvconfig.dat");

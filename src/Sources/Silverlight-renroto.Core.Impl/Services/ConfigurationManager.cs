@@ -189,7 +189,7 @@ namespace Silverlight_renroto.Core.Impl.Services
                     IoC.Get<ConfigurationHelper>().LogoBytes = reader.ReadBytes((int) reader.BaseStream.Length);
         }
 
-        private async void SaveAppLogo(ConfigResponse apiConf)
+        private async Task SaveAppLogo(ConfigResponse apiConf)
         {
             if (apiConf.PlayerLogo != null)
             {
