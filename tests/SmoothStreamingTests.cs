@@ -47,6 +47,27 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
+		public async Task AVideoRecordedWithoutNetworkIsDownloadedOnceItReturns()
+		{
+			var errors = app.AppError.Length;
+			Assert.False(await NetworkConnectivityTests.PointNcsiAt("http://127.0.0.1:1/ncsi.txt"));
+			VideoItem video;
+			try
+			{
+				video = await RecordingTests.Record("v3");
+				await AppFixture.Until(() => video.State == DownloadState.PausedNoConnection);
+			}
+			finally
+			{
+				Assert.True(await NetworkConnectivityTests.PointNcsiAt(app.ServerUri + "ncsi.txt"));
+			}
+
+			await AppFixture.Until(() => video.State == DownloadState.Done && File.Exists(records.GetImageFilePath(video)) && !File.Exists(records.GetImageFilePath(video) + ".lock"));
+			Assert.Equal("", app.AppError.Substring(errors));
+			await RecordingTests.Remove(video);
+		}
+
+		[Fact]
 		public async Task AProtectedVideoWithoutLicenceEndsInTheLicencePopupAndIsRemoved()
 		{
 			Assert.True(await AccountTests.SignIn());

@@ -112,7 +112,8 @@ namespace Silverlight_renroto.Core.Impl.Download
         /// </summary>
         public async void Start()
         {
-            await initializeDownloaderTask;
+            if (initializeDownloaderTask != null)
+                await initializeDownloaderTask;
 
             if (State == DownloadState.FileNotFound || State == DownloadState.Free) return;
 

@@ -176,6 +176,7 @@ namespace Silverlight_renroto.Core.Impl.Download
         {
             if (IoC.Get<INetworkConnectivity>().HasInternetAccess == false)
             {
+                this.oldState = DownloadState.Downloading;
                 this.State = DownloadState.PausedNoConnection;
                 return;
             }
