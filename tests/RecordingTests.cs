@@ -134,6 +134,22 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
+		public async Task ASecondTargetOfAFileBeingDownloadedGetsAnExactCopy()
+		{
+			var uri = new Uri(app.ServerUri + "media/v1/movie.mp4");
+			var first = Path.Combine(app.Home, "copies", "first.mp4");
+			var second = Path.Combine(app.Home, "copies", "second.mp4");
+			await AppFixture.OnUi(() => downloads.AddDownload("first", uri, first, DownloadType.FileDownload));
+			await AppFixture.Until(() => downloads.GetDownloadProgress("first", uri) > 5);
+			File.WriteAllBytes(second, new byte[5000000]);
+
+			await AppFixture.OnUi(() => downloads.AddDownload("second", uri, second, DownloadType.FileDownload));
+
+			await AppFixture.Until(() => File.ReadAllBytes(second).SequenceEqual(app.Download("media/v1/movie.mp4")));
+			await AppFixture.OnUi(() => downloads.CancelDownload("first", uri));
+		}
+
+		[Fact]
 		public async Task StartingAPausedDownloadLeavesTheOtherOneWaitingAndRecorded()
 		{
 			var other = await Record("v2");

@@ -316,7 +316,7 @@ namespace Silverlight_renroto.Core.Impl.Download
                     file.Read(bytes, 0, (int)file.Length);
                     foreach (string path in this.targetFilePathsToCopy)
                     {
-                        using (FileStream targetFile = File.Open(path, FileMode.OpenOrCreate))
+                        using (FileStream targetFile = File.Open(path, FileMode.Create))
                             targetFile.Write(bytes, 0, bytes.Length);
                     }
                 }
