@@ -134,7 +134,7 @@ namespace Silverlight_renroto.Tests
 		}
 
 		[Fact]
-		public async Task ASecondTargetOfAFileBeingDownloadedGetsAnExactCopy()
+		public async Task ATargetAddedToAFileBeingOrAlreadyDownloadedGetsAnExactCopy()
 		{
 			var uri = new Uri(app.ServerUri + "media/v1/movie.mp4");
 			var first = Path.Combine(app.Home, "copies", "first.mp4");
@@ -146,6 +146,11 @@ namespace Silverlight_renroto.Tests
 			await AppFixture.OnUi(() => downloads.AddDownload("second", uri, second, DownloadType.FileDownload));
 
 			await AppFixture.Until(() => File.ReadAllBytes(second).SequenceEqual(app.Download("media/v1/movie.mp4")));
+
+			var third = Path.Combine(app.Home, "copies", "third.mp4");
+			await AppFixture.OnUi(() => downloads.AddDownload("third", uri, third, DownloadType.FileDownload));
+
+			await AppFixture.Until(() => File.Exists(third) && File.ReadAllBytes(third).SequenceEqual(app.Download("media/v1/movie.mp4")));
 			await AppFixture.OnUi(() => downloads.CancelDownload("first", uri));
 		}
 

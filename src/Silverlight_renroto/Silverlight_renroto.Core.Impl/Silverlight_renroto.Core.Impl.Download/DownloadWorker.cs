@@ -242,6 +242,14 @@ namespace Silverlight_renroto.Core.Impl.Download
                 this.OnProgressChanged();
             }
 
+            // the file may already be complete, e.g. when a target was added after the download ended
+            if (this.totalFileSize >= 0 && this.position >= this.totalFileSize)
+            {
+                StorageManager.DeleteFileIfExists(this.lockFilePath);
+                this.OnCompleted();
+                return;
+            }
+
             // start to download the needed bytes
             try
             {
