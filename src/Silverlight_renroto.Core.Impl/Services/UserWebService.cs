@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using Silverlight_renroto.Core.Impl.Services;
 using Silverlight_renroto.Core.Services;
 
 using Silverlight_renroto.Core.Model.Api;
 
-namespace Silverlight_renroto.Core.Services
+namespace Silverlight_renroto.Core.Impl.Services
 {
     public class UserWebService : WebServiceBase, IUserWebService
     {
@@ -21,7 +20,7 @@ namespace Silverlight_renroto.Core.Services
         {
             try
             {
-                return await Get<UserResponse>(new Uri(this.Configuration.ApiServiceHost + UserInfosApiMethod), (IDictionary<string, object>)null, false);
+                return await Get<UserResponse>(new Uri(this.Configuration.ApiServiceHost + UserInfosApiMethod), null, false);
             }
             catch
             {
@@ -33,13 +32,13 @@ namespace Silverlight_renroto.Core.Services
         {
             var param = new List<KeyValuePair<string, string>>()
             {
-                new KeyValuePair<string,string>(UserWebService.EmailParam, email),
-                new KeyValuePair<string,string>(UserWebService.PasswordParam, password)
+                new KeyValuePair<string,string>(EmailParam, email),
+                new KeyValuePair<string,string>(PasswordParam, password)
             };
-            LoginResponse reponse = await Post<LoginResponse>(new Uri(this.Configuration.ApiServiceHost + UserWebService.LoginApiMethod), param, (IDictionary<string, object>)null, true);
-            if (reponse != null)
+            LoginResponse response = await Post<LoginResponse>(new Uri(this.Configuration.ApiServiceHost + LoginApiMethod), param, null, true);
+            if (response != null)
             {
-                return reponse.Token;
+                return response.Token;
             }
             return string.Empty;
         }
@@ -48,11 +47,11 @@ namespace Silverlight_renroto.Core.Services
         {
             var param = new List<KeyValuePair<string, string>>()
             {
-                new KeyValuePair<string,string>("x-auth-token", token)
+                new KeyValuePair<string,string>(TokenParam, token)
             };
             try
             {
-                await Post(new Uri(this.Configuration.ApiServiceHost + UserWebService.LogoutApiMethod), param, (IDictionary<string, object>)null, true);
+                await Post(new Uri(this.Configuration.ApiServiceHost + LogoutApiMethod), param, null, true);
                 return true;
             }
             catch
