@@ -191,7 +191,7 @@ namespace Silverlight_renroto.Core.Impl.Download
                 // create a web request just to know the file total size and some httpheaders
                 try
                 {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(this.FileUri);
+                    HttpWebRequest request = WebRequest.CreateHttp(this.FileUri);
                     request.Method = "HEAD";
                     WebResponse response = await Task.Factory.FromAsync<WebResponse>(request.BeginGetResponse, request.EndGetResponse, null);
 

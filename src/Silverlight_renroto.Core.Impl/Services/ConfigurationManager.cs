@@ -152,7 +152,7 @@ namespace Silverlight_renroto.Core.Impl.Services
                     try
                     {
                         if (file.Length != 0)
-                            return (ConfigResponse) file.ReadFromJson<ConfigResponse>();
+                            return file.ReadFromJson<ConfigResponse>();
                     }
                     catch
                     {
@@ -193,9 +193,9 @@ namespace Silverlight_renroto.Core.Impl.Services
         {
             if (apiConf.PlayerLogo != null)
             {
-                var logoupload = new WebClient();
+                var webClient = new WebClient();
 
-                var stream = await logoupload.OpenReadTaskAsync(apiConf.PlayerLogo);
+                var stream = await webClient.OpenReadTaskAsync(apiConf.PlayerLogo);
 
                 var tempStream = new MemoryStream();
                 await stream.CopyToAsync(tempStream);
@@ -215,9 +215,9 @@ namespace Silverlight_renroto.Core.Impl.Services
 
                 if (!Directory.Exists(configFileFolderPath))
                     Directory.CreateDirectory(configFileFolderPath);
-                using (var configFileFullPath = File.Open(Path.Combine(configFileFolderPath, configFilename), FileMode.Create, FileAccess.ReadWrite))
+                using (var configFile = File.Open(Path.Combine(configFileFolderPath, configFilename), FileMode.Create, FileAccess.ReadWrite))
                 {
-                    configFileFullPath.WriteAsJson(apiConf);
+                    configFile.WriteAsJson(apiConf);
                 }
             }
             catch

@@ -67,7 +67,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 			return tcs.Task;
 		}
 
-		private async void PingNcsi(object state, EventArgs e)
+		private async void PingNcsi(object sender, EventArgs e)
 		{
 			await PingNcsi();
 		}
