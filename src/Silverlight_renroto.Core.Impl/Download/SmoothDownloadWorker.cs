@@ -127,8 +127,7 @@ namespace Silverlight_renroto.Core.Impl.Download
 
             if (DownloadManager == null)
             {
-                var downloadManager = await SmoothStreamingCacheManager.GetAssetManagerAsync(assetInfo);
-                DownloadManager = downloadManager;
+                DownloadManager = await SmoothStreamingCacheManager.GetAssetManagerAsync(assetInfo);
             }
 
             Deployment.Current.Dispatcher.InvokeAsync(() => { DownloadManager.StartDownloadAsync(false); }).NotAwaited();
@@ -255,8 +254,7 @@ namespace Silverlight_renroto.Core.Impl.Download
 
                 if (DownloadManager == null)
                 {
-                    var downloadManager = await SmoothStreamingCacheManager.GetAssetManagerAsync(assetInfo);
-                    DownloadManager = downloadManager;
+                    DownloadManager = await SmoothStreamingCacheManager.GetAssetManagerAsync(assetInfo);
                 }
 
                 await Deployment.Current.Dispatcher.InvokeAsync(() =>

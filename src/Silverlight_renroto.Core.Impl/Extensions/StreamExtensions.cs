@@ -27,10 +27,8 @@ namespace Silverlight_renroto.Core.Impl.Extensions
             serializer.TypeNameHandling = TypeNameHandling.All;
             serializer.Binder = new CustomSerializationBinder();
 
-            T? res;
             using (var textReader = new JsonTextReader(new StreamReader(stream, Encoding.UTF8, true)))
-                res = serializer.Deserialize<T>(textReader);
-            return res;
+                return serializer.Deserialize<T>(textReader);
         }
 
         public static void WriteAsJson(this Stream stream, object value)

@@ -201,9 +201,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 
             var fileExtension = video.PosterUrl.OriginalString.Substring(video.PosterUrl.OriginalString.LastIndexOf('.') + 1);
 
-            var normalFilePath = GetNormalizedFilePath(VideoStoreRoot, video.Id, string.Format("thumbnail.{0}", fileExtension));
-
-            return normalFilePath;
+            return GetNormalizedFilePath(VideoStoreRoot, video.Id, string.Format("thumbnail.{0}", fileExtension));
         }
 
         public string GetMovieFilePath(VideoItem video)
@@ -224,9 +222,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 
             var nameOnly = fileName.Substring(fileName.LastIndexOf('/') + 1);
 
-            var normalFilePath = GetNormalizedFilePath(VideoStoreRoot, video.Id, nameOnly);
-
-            return normalFilePath;
+            return GetNormalizedFilePath(VideoStoreRoot, video.Id, nameOnly);
         }
 
         public string GetSubtitlePath(Subtitle subtitle, string videoId)
@@ -238,16 +234,12 @@ namespace Silverlight_renroto.Core.Impl.Services
 
             var fileExtension = subtitle.Url.OriginalString.Substring(subtitle.Url.OriginalString.LastIndexOf('.') + 1);
 
-            var normalFilePath = GetNormalizedFilePath(VideoStoreRoot, videoId, "Subtitles", string.Format("{0}.{1}", subtitle.Lang, fileExtension));
-
-            return normalFilePath;
+            return GetNormalizedFilePath(VideoStoreRoot, videoId, "Subtitles", string.Format("{0}.{1}", subtitle.Lang, fileExtension));
         }
 
         public async Task<VideoItem> GetVideoById(string id)
         {
-            VideoItem result = await TaskEx.Run(() => GetVideoByIdInternal(id));
-
-            return result;
+            return await TaskEx.Run(() => GetVideoByIdInternal(id));
         }
 
         public bool IsRecorded(VideoItem video)
@@ -265,7 +257,7 @@ namespace Silverlight_renroto.Core.Impl.Services
             }
             else
             {
-                var tmplist = new List<VideoItem>();
+                var loadedVideos = new List<VideoItem>();
 
                 foreach (var directory in directoriesPath)
                 {
@@ -275,9 +267,7 @@ namespace Silverlight_renroto.Core.Impl.Services
                     }
 
 
-                    var subdirectory = directory;
-
-                    var myelement = StorageManager.OpenFileAndGet<VideoItem>(GetNormalizedFilePath(subdirectory, dataFileName),
+                    var loadedVideo = StorageManager.OpenFileAndGet<VideoItem>(GetNormalizedFilePath(directory, dataFileName),
                                                                              FileMode.Open, @file =>
                                                                                                 {
                                                                                                     var serializer = new DataContractJsonSerializer(typeof(VideoItem));
@@ -297,12 +287,12 @@ namespace Silverlight_renroto.Core.Impl.Services
                                                                                                     }
                                                                                                 });
 
-                    if (myelement != null)
+                    if (loadedVideo != null)
                     {
-                        tmplist.Add(myelement);
+                        loadedVideos.Add(loadedVideo);
                     }
                 }
-                RecordedVideos = tmplist;
+                RecordedVideos = loadedVideos;
 
                 await CheckLicencesValidity();
 

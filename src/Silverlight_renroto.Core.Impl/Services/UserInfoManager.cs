@@ -248,13 +248,11 @@ namespace Silverlight_renroto.Core.Impl.Services
 
         private UserAppInfo GenerateDefaultUserInfo()
         {
-            var result = new UserAppInfo()
+            return new UserAppInfo()
             {
                 VolumeLevel = 0.5d,
                 DeviceDetails = GetDeviceDetails(),
             };
-
-            return result;
         }
 
         private string GetDeviceDetails()
@@ -318,8 +316,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 
         private async Task RefreshUserInfosAsync()
         {
-            UserResponse userInfos;
-            userInfos = await IoC.Get<IUserWebService>().GetUserInfos();
+            var userInfos = await IoC.Get<IUserWebService>().GetUserInfos();
 
             if (userInfos != null)
             {

@@ -52,8 +52,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 		{
 			try
 			{
-				var video = await Get<VideoItem>(new Uri(Configuration.ApiServiceHost + VideoApiMethod + "/" + CurrentApiMethod));
-				return video;
+				return await Get<VideoItem>(new Uri(Configuration.ApiServiceHost + VideoApiMethod + "/" + CurrentApiMethod));
 			}
 			catch
 			{
@@ -64,8 +63,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 		public async Task<IList<Playlist>> GetUserPlaylistsAsync()
 		{
 			var response = await Get<PlaylistsResponse>(new Uri(Configuration.ApiServiceHost + PlaylistsApiMethod));
-			var playlists = response?.Playlists?.Where(p => p.Id > 0).ToList();
-			return playlists;
+			return response?.Playlists?.Where(p => p.Id > 0).ToList();
 		}
 
 		public async Task<VideoItem> GetUserVideoAsync(string contentId)
@@ -76,9 +74,7 @@ namespace Silverlight_renroto.Core.Impl.Services
 		public async Task<IList<VideoLink>> GetSuggestionsAsync(string contentId)
 		{
 			var videosResponse = await Get<VideoLinksResponse>(new Uri(Configuration.ApiServiceHost + VideoApiMethod + "/" + contentId + "/" + SuggestedApiMethod));
-			var suggestions = videosResponse?.Videos;
-
-			return suggestions;
+			return videosResponse?.Videos;
 		}
 
 		public async Task<IList<VideoItem>> GetUserVideosAsync()
@@ -101,15 +97,13 @@ namespace Silverlight_renroto.Core.Impl.Services
 		public async Task<VideoItem> GetVideoFromCatalogAsync(string contentId)
 		{
 			var response = await Get<CatalogResponse>(new Uri(Configuration.ApiServiceHost + CatalogDetailApiMethod + contentId));
-			var catalog = response?.Catalog?.Videos?.FirstOrDefault();
-			return catalog;
+			return response?.Catalog?.Videos?.FirstOrDefault();
 		}
 
 		public async Task<IList<VideoItem>> GetVideosFromCatalogAsync()
 		{
 			var response = await Get<CatalogResponse>(new Uri(Configuration.ApiServiceHost + CatalogApiMethod));
-			var catalog = response?.Catalog?.Videos;
-			return catalog;
+			return response?.Catalog?.Videos;
 		}
 
 		#region Helpers
